@@ -156,7 +156,7 @@ namespace WebSupergoo.TaskGarden
                     return;
                 }
 
-                if (_base.StartInfo.RunIn == RunIn.Local)
+                if (_base.StartInfo.RunIn == RunIn.NewProcess)
                 {
                     _caller = new RpcCaller(_base.Type, _base.StartInfo, _base.Template);
                 }

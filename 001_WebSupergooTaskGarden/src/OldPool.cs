@@ -22,7 +22,7 @@ namespace WebSupergoo.TaskGarden
 			_startInfo = info;
 			_poolSize = poolSize;
 			_template = template;
-			if(_template == null && info.RunIn == RunIn.TaskGarden)
+			if(_template == null && info.RunIn == RunIn.NewProcess)
 			{
 				_template = new Template();
 				_ownsTemplate = true;

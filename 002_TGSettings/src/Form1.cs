@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Windows.Forms;
 using WebSupergoo.TaskGarden;
+using License = WebSupergoo.TaskGarden.License;
 using System.Timers;
 using System.Drawing.Drawing2D;
 

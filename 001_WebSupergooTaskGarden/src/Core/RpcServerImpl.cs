@@ -176,7 +176,7 @@ namespace WebSupergoo.TaskGarden.Core
 			    		rv = RpcReturnValue.FromException(ex);
 			    	}
 
-			    	_returnValueStore.Put(ticket, rv);
+			    	_returnValueStore.Set(ticket, rv);
 
 			    	@event.Set();
 			    });

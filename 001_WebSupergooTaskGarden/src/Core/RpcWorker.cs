@@ -40,7 +40,7 @@ namespace WebSupergoo.TaskGarden.Core
 			_startInfo = info;
 			_workerProcess = template;
 			
-			if (_workerProcess == null && info.RunIn == RunIn.Native)
+			if (_workerProcess == null && info.RunIn == RunIn.NewProcess)
 			{
 				_workerProcess = new Template();
 				_ownsTemplate = true;
@@ -117,7 +117,7 @@ namespace WebSupergoo.TaskGarden.Core
 
 			try
 			{
-				if (pipeName.Length > 0)
+				if (pipeName != S._("0"))
 				{
 					pipe = new NamedPipeClientStream(S._("."), pipeName, PipeDirection.InOut);
 					pipe.Connect();
