@@ -135,9 +135,7 @@ namespace WebSupergoo.TaskGarden
 					parameters.Modulus = Convert.FromBase64String(kPublicModulus);
 					parameters.Exponent = Convert.FromBase64String(kPublicExponent);
 					rsa.ImportParameters(parameters);
-					byte[] fields = new byte[fieldsLength];
-					Array.Copy(key, fields, fieldsLength);
-					return rsa.VerifyData(fields, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+					return rsa.VerifyData(key, 0, fieldsLength, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
 				}
 			}
 		}
