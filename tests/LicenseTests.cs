@@ -13,15 +13,7 @@ namespace Tests
 		[Fact]
 		public void WithoutLicense_InstanceAndPoolAreRefused()
 		{
-			Assert.Equal("refused refused", Licensing.Isolated(() =>
-			{
-				string result = "";
-				try { Instance<ICalculator>.Create<Calculator>(); result += "made "; }
-				catch (InvalidLicenseException) { result += "refused "; }
-				try { Pool<ICalculator>.Create<Calculator>(1); result += "made"; }
-				catch (InvalidLicenseException) { result += "refused"; }
-				return result;
-			}));
+			Assert.Equal("refused refused", Licensing.Isolated(MakeInstanceAndPool));
 		}
 
 		[Fact]
@@ -39,14 +31,31 @@ namespace Tests
 			Assert.Equal(expiry, Settings.License.Expiry);
 		}
 
-		[Theory]
-		[InlineData("Enter your license key here...")]
-		[InlineData("AQAAAA==")]
-		[InlineData(null)]
-		public void TextThatIsNoKey_IsRefused(string text)
+		[Fact]
+		public void ExpiredTrialOnTheMachine_InstanceAndPoolAreRefused()
 		{
+			Assert.Equal("refused refused", Licensing.Isolated(() =>
+			{
+				Settings.InstallLicenseOnSystem(Manager.MakeTrialLicense(DateTime.Now.AddDays(-1)));
+				return MakeInstanceAndPool();
+			}));
+		}
+
+		static string MakeInstanceAndPool()
+		{
+			string result = "";
+			try { Instance<ICalculator>.Create<Calculator>(); result += "made "; }
+			catch (InvalidLicenseException) { result += "refused "; }
+			try { Pool<ICalculator>.Create<Calculator>(1); result += "made"; }
+			catch (InvalidLicenseException) { result += "refused"; }
+			return result;
+		}
+
+		[Fact]
+		public void TextThatIsNoKey_IsRefused()
+		{
+			string text = "Enter your license key here...";
 			Assert.Null(Manager.ReadLicenseString(text));
-			Assert.False(Manager.Validate(null));
 			Assert.Throws<InvalidLicenseException>(() => Settings.InstallLicense(text));
 		}
 

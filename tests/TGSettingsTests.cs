@@ -21,7 +21,7 @@ namespace Tests
 				AppDomain.CurrentDomain.ExecuteAssembly(Program, new[] { "/Register" });
 				string key = Product.ProductRegistry.LicenseString;
 				License license = Settings.License;
-				AppDomain.CurrentDomain.ExecuteAssembly(Program, new[] { "/register" });
+				AppDomain.CurrentDomain.ExecuteAssembly(Program, new[] { "/Register" });
 				return string.Join("|", other, license.Type, (license.Expiry.Value - DateTime.Now).TotalDays > 29.9,
 					key == Product.ProductRegistry.LicenseString);
 			});

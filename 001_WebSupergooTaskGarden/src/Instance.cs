@@ -23,7 +23,7 @@ namespace WebSupergoo.TaskGarden
          /// <param name="template">Contains a DLL handle from which the new instance should be cloned</param>
 		internal Instance(Type type, InstanceStartInfo info, Template template)
 		{
-            if (Settings.License == null)
+            if (Settings.License == null || Settings.License.Expiry < DateTime.Now)
             {
                 throw new InvalidLicenseException();
             }

@@ -30,7 +30,7 @@ namespace WebSupergoo.TaskGarden
 
 		private Pool(Type type, InstanceStartInfo startInfo, Template template, int poolSize)
 		{
-			if(Settings.License == null)
+			if(Settings.License == null || Settings.License.Expiry < DateTime.Now)
 				throw new InvalidLicenseException();
 			if(!typeof(TInterface).IsInterface)
 				throw new ArgumentException("TInterface must be an interface");

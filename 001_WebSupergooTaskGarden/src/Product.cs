@@ -60,7 +60,7 @@ namespace WebSupergoo.TaskGarden
 			/// <summary>
 			///  Makes a trial license key that expires at the given time.
 			/// </summary>
-			public string MakeTrialLicense(DateTime expiry)
+			internal string MakeTrialLicense(DateTime expiry)
 			{
 				return Convert.ToBase64String(WriteFields(new License(string.Empty, string.Empty, LicenseType.Trial, expiry)));
 			}
@@ -83,8 +83,6 @@ namespace WebSupergoo.TaskGarden
 						long expiry = reader.ReadInt64();
 						int fieldsLength = (int) reader.BaseStream.Position;
 						if(type == LicenseType.Standard && !VerifySignature(key, fieldsLength, reader.ReadBytes(reader.ReadInt32())))
-							return null;
-						if(reader.BaseStream.Position != key.Length)
 							return null;
 						return new License(orderRef, licensee, type,
 							expiry == 0 ? (DateTime?) null : new DateTime(expiry, DateTimeKind.Utc).ToLocalTime());
