@@ -22,10 +22,13 @@ namespace Tests
 			int disposed = Calculator.Disposed;
 			using (var instance = Instance<ICalculator>.Create<Calculator>(CurrentProcess))
 			{
+				Assert.Null(instance.Timeout);
 				Assert.Equal(49, instance.Target.Square(7));
-				int remainder;
+				int half, remainder;
 				Assert.Equal(3, instance.Target.Halve(7, out remainder));
 				Assert.Equal(1, remainder);
+				Assert.Equal(7, instance.Target.Split(7, out half, out remainder));
+				Assert.Equal(new[] { 3, 1 }, new[] { half, remainder });
 				var e = Assert.Throws<TargetInvocationException>(() => instance.Target.Fail(1));
 				Assert.IsType<InvalidOperationException>(e.InnerException);
 			}
@@ -43,6 +46,9 @@ namespace Tests
 					.Select(i => new Thread(() => answeredBy[i] = pool.Target.SlowNumber())).ToList();
 				threads.ForEach(t => t.Start());
 				threads.ForEach(t => t.Join());
+				int half, remainder;
+				Assert.Equal(7, pool.Target.Split(7, out half, out remainder));
+				Assert.Equal(new[] { 3, 1 }, new[] { half, remainder });
 			}
 			Assert.Equal(2, answeredBy.Distinct().Count());
 			Assert.Equal(disposed + 2, Calculator.Disposed);

@@ -13,6 +13,7 @@ namespace Tests
 	{
 		int Square(int x);
 		int Halve(int x, out int remainder);
+		int Split(int x, out int half, out int remainder);
 		int Fail(int x);
 		int FailOnFirstCall();
 		int SlowNumber();
@@ -26,6 +27,7 @@ namespace Tests
 
 		public int Square(int x) { return x * x; }
 		public int Halve(int x, out int remainder) { remainder = x % 2; return x / 2; }
+		public int Split(int x, out int half, out int remainder) { half = x / 2; remainder = x % 2; return x; }
 		public int Fail(int x) { throw new InvalidOperationException(_number.ToString()); }
 		public int FailOnFirstCall() { if (Interlocked.Increment(ref Calls) == 1) Fail(0); return _number; }
 		public int SlowNumber() { Thread.Sleep(100); return _number; }

@@ -122,19 +122,8 @@ namespace WebSupergoo.TaskGarden
                 object[] args = mcall.Args;
                 object result = _caller.Call(mcall.MethodBase, args);
 
-                ParameterInfo[] paramInfos = mcall.MethodBase.GetParameters();
-
-                int j = 0;
-                for (int i = 0; i < paramInfos.Length; i++)
-                {
-                    if (paramInfos[i].IsOut)
-                    {
-                        args[j] = args[i];
-                        j++;
-                    }
-                }
-
-                return new ReturnMessage(result, args, j, null, mcall);
+                // The proxy reads out and ref values back by the parameters' positions.
+                return new ReturnMessage(result, args, args.Length, null, mcall);
             }
             catch(Exception exc)
             {
@@ -196,7 +185,7 @@ namespace WebSupergoo.TaskGarden
         {
             get
             {
-                return _caller.Timeout;
+                return _caller == null ? null : _caller.Timeout;
             }
 
             set

@@ -72,19 +72,22 @@ namespace WebSupergoo.TaskGarden
 					_droplets.Add(newInstance);
 					return newInstance;
 				}
+				index = Interlocked.Increment(ref _nextIndex);
+				newInstance = _droplets[index % _droplets.Count];
+				if(index >= _droplets.Count)
+					_nextIndex = 0;
 			}
-			index = Interlocked.Increment(ref _nextIndex);
-			newInstance = _droplets[index % _droplets.Count];
-			if(index >= _droplets.Count)
-				index = 0;
 			return newInstance;
 		}
 		public void Recycle(Instance<TInterface> target)
 		{
-			int index = target == null ? -1 : _droplets.FindIndex(target.ReferenceEquals);
-			if(index == -1)
-				throw new ArgumentException("Instance does not belong to this pool");
-			_droplets[index] = new Instance<TInterface>(_type, _startInfo, _template);
+			lock(this)
+			{
+				int index = target == null ? -1 : _droplets.FindIndex(target.ReferenceEquals);
+				if(index == -1)
+					throw new ArgumentException("Instance does not belong to this pool");
+				_droplets[index] = new Instance<TInterface>(_type, _startInfo, _template);
+			}
 		}
 		public bool Contains(Instance<TInterface> instance)
 		{

@@ -174,7 +174,7 @@ namespace WebSupergoo.TaskGarden
 					if(droplet != null && droplet.Usage == 0 && time - droplet.LastUsed > IdleTimeLimit.GetValueOrDefault() && IdleTimeLimit.HasValue)
 					{
 						_stat.IdleRetireCount++;
-						DisposeInstance(index, droplet);
+						RecycleInstance(index, droplet);
 					}
 				}
 			}
@@ -198,8 +198,6 @@ namespace WebSupergoo.TaskGarden
 			ManagedInstance target;
 			object[] args;
 			int count;
-			int outIndex;
-			int arg;
 			AttemptedIndex attempt = new AttemptedIndex(this);
 			try{
 				target = null;
@@ -228,17 +226,8 @@ namespace WebSupergoo.TaskGarden
 						}
 						throw e;
 					}
-					System.Reflection.ParameterInfo[] parameters = method.MethodBase.GetParameters();
-					outIndex = 0;
-					for(arg = 0; arg < parameters.Length; arg++)
-					{
-						if(parameters[arg].IsOut)
-						{
-							args[outIndex] = args[arg];
-							outIndex++;
-						}
-					}
-					return new ReturnMessage(result, args, outIndex, null, method);
+					// The proxy reads out and ref values back by the parameters' positions.
+					return new ReturnMessage(result, args, args.Length, null, method);
 				}
 			}finally{
 				attempt.Dispose();

@@ -179,6 +179,7 @@ namespace WebSupergoo.TaskGarden.Core
 			    	_returnValueStore.Set(ticket, rv);
 
 			    	@event.Set();
+			    	@event.Close(); // The requestor waits on its own duplicate.
 			    });
 
 			bool threadSuccess = false;

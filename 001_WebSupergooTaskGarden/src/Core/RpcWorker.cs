@@ -51,7 +51,9 @@ namespace WebSupergoo.TaskGarden.Core
 				case InterProcessCommunication.NamedPipe:
 					_pipeName = S._("zg-pod-") + Guid.NewGuid().ToString();
 					var ps = new PipeSecurity();
-                	SetUpPipeSecurity(ps);
+                	SetUpPipeSecurity(ps, string.IsNullOrEmpty(info.UserName)
+                		? ClassicAspLiberator.Run(() => WindowsIdentity.GetCurrent().User)
+                		: (IdentityReference)new NTAccount(info.Domain, info.UserName));
 					_pipeServer = new NamedPipeServerStream(_pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, ps);
 					break;
 				case InterProcessCommunication.StandardStreams:
@@ -65,11 +67,10 @@ namespace WebSupergoo.TaskGarden.Core
 		static string sOriginalAssemblyDirectory = null;
 		static readonly long sExitCheckFrequencey = Stopwatch.Frequency / 10;
 
-		public static void SetUpPipeSecurity(PipeSecurity security)
+		public static void SetUpPipeSecurity(PipeSecurity security, IdentityReference user)
 		{
-			// Manually set ACL to allow Everyone to use pipe. Fix for TGD-6.
-			var everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-			var pRule = new PipeAccessRule(everyone, PipeAccessRights.ReadWrite, AccessControlType.Allow);
+			// Manually set ACL to allow the given user to use pipe. Fix for TGD-6.
+			var pRule = new PipeAccessRule(user, PipeAccessRights.ReadWrite, AccessControlType.Allow);
 			security.AddAccessRule(pRule);
 		}
 

@@ -92,7 +92,9 @@ namespace WebSupergoo.TaskGarden.Core
 
                 _dict.Add(_nextTicketNumber, default(TValue));
 
-                return _nextTicketNumber++;
+                int ticket = _nextTicketNumber;
+                _nextTicketNumber = ticket == MaxValue ? 0 : ticket + 1;
+                return ticket;
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO.Pipes;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.AccessControl;
 using System.Security.Principal;
@@ -23,7 +24,7 @@ namespace WebSupergoo.TaskGarden.Launcher
 		{
 			_name = name;
 			PipeSecurity security = new PipeSecurity();
-			RpcWorker.SetUpPipeSecurity(security);
+			RpcWorker.SetUpPipeSecurity(security, new SecurityIdentifier(WellKnownSidType.WorldSid, null)); // Everyone may ask for a launch.
 			_server = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.None, 0, 0, security);
 		}
 		private static string WindowStationName
@@ -81,6 +82,7 @@ namespace WebSupergoo.TaskGarden.Launcher
 					if(!createdNew)
 						throw new CoreException(string.Format(CultureInfo.InvariantCulture, "A Task Garden server is already running with the name '{0}'", _name));
 					BinaryFormatter formatter = LooseBinder.NewBinaryFormatter();
+					formatter.Binder = new LaunchInfoBinder();
 					while(true)
 					{
 						_pulse.WaitOne();
@@ -97,6 +99,8 @@ namespace WebSupergoo.TaskGarden.Launcher
 							result.Exception = e;
 						}
 						formatter.Serialize(_server, result);
+						_server.WaitForPipeDrain();
+						_server.Disconnect(); // Ready for the next client.
 					}
 				}
 			}
@@ -112,6 +116,18 @@ namespace WebSupergoo.TaskGarden.Launcher
 				_server.Dispose();
 			if(_pulse != null)
 				_pulse.Close();
+		}
+		/// <summary>
+		///  A client may send nothing but a LaunchInfo: the server reads no other type.
+		/// </summary>
+		private sealed class LaunchInfoBinder: SerializationBinder
+		{
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				if(typeName != typeof(LaunchInfo).FullName)
+					throw new SerializationException("The server accepts only a LaunchInfo");
+				return typeof(LaunchInfo);
+			}
 		}
 	}
 }

@@ -52,7 +52,8 @@ namespace WebSupergoo.TaskGarden.Launcher
 		}
 		public void Dispose()
 		{
-			_server.Dispose();
+			if(_server != null)
+				_server.Dispose();
 		}
 	}
 }
