@@ -25,7 +25,7 @@ namespace WebSupergoo.TaskGarden.Core
 		Process _process;
 		int _pid;
 		bool _ownsTemplate;
-		Template _workerProcess;
+		Template _template;
 		bool _exited;
 		string _pipeName;
 		NamedPipeServerStream _pipeServer;
@@ -38,11 +38,11 @@ namespace WebSupergoo.TaskGarden.Core
 		{
 			_targetMethod = target.Method;
 			_startInfo = info;
-			_workerProcess = template;
+			_template = template;
 			
-			if (_workerProcess == null && info.RunIn == RunIn.NewProcess)
+			if (_template == null && info.RunIn == RunIn.NewProcess)
 			{
-				_workerProcess = new Template();
+				_template = new Template();
 				_ownsTemplate = true;
 			}
 
@@ -220,7 +220,7 @@ namespace WebSupergoo.TaskGarden.Core
 
 		public void Start(BinaryFormatter formatter)
 		{
-			var proc = new ProcessStarter(_workerProcess.FileName);
+			var proc = new ProcessStarter(_template.FileName);
 
 			proc.UserName = _startInfo.UserName;
 			proc.Domain = _startInfo.Domain;
@@ -394,8 +394,8 @@ namespace WebSupergoo.TaskGarden.Core
 				if (_jobObject != null)
 					_jobObject.Dispose();
 				
-				if (_ownsTemplate && _workerProcess != null)
-					_workerProcess.Dispose();
+				if (_ownsTemplate && _template != null)
+					_template.Dispose();
 			}
 		}
 	}
