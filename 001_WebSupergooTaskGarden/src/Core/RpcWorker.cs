@@ -65,7 +65,7 @@ namespace WebSupergoo.TaskGarden.Core
 
 		// This is supposed to be null when not in proxy mode.
 		static string sOriginalAssemblyDirectory = null;
-		static readonly long sExitCheckFrequencey = Stopwatch.Frequency / 10;
+		static readonly long sExitCheckInterval = Stopwatch.Frequency / 10;
 
 		public static void SetUpPipeSecurity(PipeSecurity security, IdentityReference user)
 		{
@@ -320,7 +320,7 @@ namespace WebSupergoo.TaskGarden.Core
 			{
 				var current = Stopwatch.GetTimestamp();
 
-				if (current - _lastCheck > sExitCheckFrequencey)
+				if (current - _lastCheck > sExitCheckInterval)
 				{
 					try
 					{
