@@ -324,18 +324,9 @@ namespace WebSupergoo.TaskGarden.Core
 				{
 					try
 					{
-						bool @lock = false;
-						Process proc = null;
-						
-						try
+						lock (_process)
 						{
-							Monitor.Enter(proc = _process, ref @lock);
 							_exited = _process.HasExited;
-						}
-						finally
-						{
-							if (@lock)
-								Monitor.Exit(proc);
 						}
 					}
 					catch (Exception)
