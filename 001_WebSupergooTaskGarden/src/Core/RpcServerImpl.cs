@@ -18,7 +18,7 @@ namespace WebSupergoo.TaskGarden.Core
 
 		public RpcServerImpl(RpcServer server)
 		{
-			_server = server; ;
+			_server = server;
 		}
 
 		static string GetSemaphoreName(string location)
@@ -34,12 +34,12 @@ namespace WebSupergoo.TaskGarden.Core
 
 		public void Serve(Stream inputStream, Stream outputStream)
 		{
-			RpcServer.SetUpResult suresult = null;
+			RpcServer.SetUpResult setUpResult = null;
 			var location = Assembly.GetEntryAssembly().Location;
 
 			try
 			{
-				suresult = _server.SetUpAndCreateObjectInstance(inputStream, outputStream);
+				setUpResult = _server.SetUpAndCreateObjectInstance(inputStream, outputStream);
 
 				while (true)
 				{
@@ -55,7 +55,7 @@ namespace WebSupergoo.TaskGarden.Core
 							if (req.Protocol == RequestProtocol.EndCall)
 								ServeEndCall(outputStream, req);
 							else if (req.Protocol == RequestProtocol.BeginCall)
-								ServeBeginCall(suresult.Target, outputStream, req);
+								ServeBeginCall(setUpResult.Target, outputStream, req);
 							else
 								_server.SendReply(outputStream, RpcReturnValue.FromException(
 									new SerializationException(S._("unrecognized protocol"))));
@@ -98,11 +98,11 @@ namespace WebSupergoo.TaskGarden.Core
 			finally
 			{
 				// Let everything wind itself down now.
-				var doomed = suresult == null ? null : suresult.Target as IDisposable;
+				var doomed = setUpResult == null ? null : setUpResult.Target as IDisposable;
 				if (doomed != null)
 					doomed.Dispose();
 
-				SelfDestruct(suresult == null ? null : suresult.StartInfo, location);
+				SelfDestruct(setUpResult == null ? null : setUpResult.StartInfo, location);
 			}
 		}
 
