@@ -212,7 +212,7 @@ namespace WebSupergoo.TaskGarden.Core
 						if (totalTime % 6000 == 0 && _worker.HasExited)
 							throw new RemoteProcessTerminatedException();
 					}
-					while (SafePInvoke.WaitForSingleObject(rpcResult.NativeHandle.DangerousGetHandle(), 300) != 0);
+					while (SafePInvoke.WaitForSingleObject(rpcResult.NativeHandle.DangerousGetHandle(), 300) != SafePInvoke.WAIT_OBJECT_0);
 				}
 				catch (OperationTimedOutException)
 				{

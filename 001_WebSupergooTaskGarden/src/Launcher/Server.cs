@@ -70,7 +70,7 @@ namespace WebSupergoo.TaskGarden.Launcher
 				throw new CoreException("Could not create window station", new System.ComponentModel.Win32Exception());
 			using(new ScopedSetProcessWindowStation(windowStation))
 			{
-				SafeWindowDesktopHandle desktop = WindowStation.CreateDesktop("Default");
+				SafeWindowDesktopHandle desktop = WindowStation.CreateDesktop(DesktopName);
 				if(desktop.IsInvalid)
 					throw new CoreException("Could not create desktop instance", new System.ComponentModel.Win32Exception());
 				using(new ScopedSetThreadDesktop(desktop))
