@@ -18,7 +18,7 @@ namespace WebSupergoo.TaskGarden
 		private Statistics _stat = new Statistics();
 		private int _nextSpare;
 		private List<ManagedInstance> _instances;
-		private int _count;
+		private int _poolSize;
 		private TInterface _target;
 		private Timer _idleTimer;
 		private int? _timeout;
@@ -34,14 +34,14 @@ namespace WebSupergoo.TaskGarden
 				throw new InvalidLicenseException();
 			if(!typeof(TInterface).IsInterface)
 				throw new ArgumentException("TInterface must be an interface");
-			_count = poolSize;
+			_poolSize = poolSize;
 			_instanceBase = new InstanceBase(type, startInfo, template);
-			_instances = new List<ManagedInstance>(_count);
+			_instances = new List<ManagedInstance>(_poolSize);
 			_idleTimer = new Timer(IdleClean, null, IdleTimeLimit.Value, IdleTimeLimit.Value);
 		}
 		int /* index */ AddInstance()
 		{
-			if(_instances.Count == _count)
+			if(_instances.Count == _poolSize)
 				throw new CoreException("The pool size is fixed and cannot be changed once created");
 			_instances.Add(MakeInstance());
 			return _instances.Count - 1;
@@ -480,7 +480,7 @@ namespace WebSupergoo.TaskGarden
 
 					if(lastInstance == null || lastInstance.Usage != 0)
 					{
-						_lastIndex = (firstSpareIndex >= 0 || _pool.Count < _pool._count)
+						_lastIndex = (firstSpareIndex >= 0 || _pool.Count < _pool._poolSize)
 							? firstSpareIndex : leastUsedIndex;
 						if(_lastIndex < 0)
 							_lastIndex = _pool.AddInstance();
