@@ -49,9 +49,8 @@ namespace WebSupergoo.TaskGarden
 		ManagedInstance MakeInstance()
 		{
 			Instance<TInterface> instance = new Instance<TInterface>(_instanceBase.Type, _instanceBase.StartInfo, _instanceBase.Template);
-				instance.Timeout = Timeout;
-				ManagedInstance newInstance = new ManagedInstance(instance);
-				return newInstance;
+			instance.Timeout = Timeout;
+			return new ManagedInstance(instance);
 		}
 		/// <summary>
 		///  Creates a new connection pool to Target.
