@@ -82,10 +82,10 @@ namespace TGSettings {
 
           Settings.InstallLicenseOnSystem(lickey.Text);
 
-        } catch (Exception ex91) {
+        } catch (Exception ex) {
           string err = "Failed to properly set the license. Please make sure that the " +
                        " registry keys are writable." + Environment.NewLine + Environment.NewLine +
-                       "Details: " + ex91.Message;
+                       "Details: " + ex.Message;
 
           MyInfo(err);
 
@@ -102,9 +102,9 @@ namespace TGSettings {
         } else {
           MyInfo(LicenseDescription(Settings.License) + " installed successfully.");
         }
-      } catch (Exception ex82) {
+      } catch (Exception ex) {
 
-        MyError("Unknown exception. " + ex82.Message);
+        MyError("Unknown exception. " + ex.Message);
 
       }
     }
@@ -208,9 +208,9 @@ namespace TGSettings {
 
     }
 
-    private void MyInfo(string err) {
+    private void MyInfo(string message) {
       
-      MessageBox.Show(err, "TaskGarden Note", MessageBoxButtons.OK, MessageBoxIcon.Information);
+      MessageBox.Show(message, "TaskGarden Note", MessageBoxButtons.OK, MessageBoxIcon.Information);
 
     }
 
