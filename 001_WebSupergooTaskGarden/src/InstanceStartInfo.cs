@@ -43,7 +43,7 @@ namespace WebSupergoo.TaskGarden
 
         internal InstanceStartInfo(SerializationInfo info, StreamingContext context)
         {
-            _runId = (RunIn)info.GetInt32(Tokens.RunIn);
+            _runIn = (RunIn)info.GetInt32(Tokens.RunIn);
             _userName = info.GetString(Tokens.UserName);
             _domain = info.GetString(Tokens.Domain);
             _password = info.GetString(Tokens.Password);
@@ -61,7 +61,7 @@ namespace WebSupergoo.TaskGarden
         [System.Security.SecurityCritical]
         public void GetObjectData(SerializationInfo info, StreamingContext context)
         {
-            info.AddValue(Tokens.RunIn, (int)_runId);
+            info.AddValue(Tokens.RunIn, (int)_runIn);
             info.AddValue(Tokens.UserName, _userName);
             info.AddValue(Tokens.Domain, _domain);
             info.AddValue(Tokens.Password, _password);
@@ -81,7 +81,7 @@ namespace WebSupergoo.TaskGarden
         /// <summary>
         /// Where to run the instance
         /// </summary>
-        public RunIn RunIn { get { return _runId; } set { _runId = value; } }
+        public RunIn RunIn { get { return _runIn; } set { _runIn = value; } }
 
         /// <summary>
         /// The username to be used to create the process
@@ -145,7 +145,7 @@ namespace WebSupergoo.TaskGarden
 
         #region MEMBER FIELDS
 
-        RunIn _runId;
+        RunIn _runIn;
 
         String _userName;
 
