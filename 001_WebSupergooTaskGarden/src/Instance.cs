@@ -167,7 +167,7 @@ namespace WebSupergoo.TaskGarden
             [SecuritySafeCritical]
             get
             {
-                if ((object)_proxy == null)
+                if (_proxy == null)
                 {
                     _proxy = (TInterface)(new InstanceProxy(this).GetTransparentProxy());
                 }

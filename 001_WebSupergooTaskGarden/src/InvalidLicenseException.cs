@@ -10,7 +10,7 @@ namespace WebSupergoo.TaskGarden
     [Serializable]
     public class InvalidLicenseException : Exception
     {
-        public InvalidLicenseException() : this((Exception)null)
+        public InvalidLicenseException() : this(null)
         {
         }
 

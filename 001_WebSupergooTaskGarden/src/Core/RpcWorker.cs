@@ -70,8 +70,7 @@ namespace WebSupergoo.TaskGarden.Core
 		public static void SetUpPipeSecurity(PipeSecurity security, IdentityReference user)
 		{
 			// Manually set ACL to allow the given user to use pipe. Fix for TGD-6.
-			var pRule = new PipeAccessRule(user, PipeAccessRights.ReadWrite, AccessControlType.Allow);
-			security.AddAccessRule(pRule);
+			security.AddAccessRule(new PipeAccessRule(user, PipeAccessRights.ReadWrite, AccessControlType.Allow));
 		}
 
 		public Stream ReadStream
